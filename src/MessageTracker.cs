@@ -1,5 +1,6 @@
 using WelroLia.NamedPipe.Messages;
 using Interfaces;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -47,6 +48,32 @@ namespace WelroLia.NamedPipe
             }
 
             return default(T);
+        }
+
+
+        /// <summary>
+        /// Keeps the reply whose data carries this tracker's Id as ReferenceId and cancels the
+        /// token, so that WaitForResponse returns it. Acknowledgements and every other payload
+        /// are passed over.
+        /// </summary>
+        public void OnNext(INamedPipePayload value)
+        {
+            if (value.DataObjectType == typeof(Acknowledgement))
+            {
+                return;
+            }
+
+            string json = AsJson(value.Data);
+
+            if (JObject.Parse(json).Value<string>("ReferenceId") != Id)
+            {
+                return;
+            }
+
+            data = value.Data;
+            response = FromJson<T>(json);
+
+            tokenSource.Cancel();
         }
 
 

@@ -109,4 +109,50 @@ namespace WelroLia.NamedPipe.Security
             }
         }
     }
+
+
+    /// <summary>
+    /// Asks WinVerifyTrust to check one file and to show no UI. It holds only pointers and
+    /// integers, so StructureToPtr with fDeleteOld set has nothing to free in fresh memory. The
+    /// file info is copied into unmanaged memory that pFile points to.
+    /// </summary>
+    internal struct WINTRUST_DATA
+    {
+        public uint cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public uint dwUIChoice;
+        public uint fdwRevocationChecks;
+        public uint dwUnionChoice;
+        public IntPtr pFile;
+        public uint dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public uint dwProvFlags;
+        public uint dwUIContext;
+        public IntPtr pSignatureSettings;
+
+        public WINTRUST_DATA(WINTRUST_FILE_INFO fileInfo)
+        {
+            cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA));
+            pPolicyCallbackData = IntPtr.Zero;
+            pSIPClientData = IntPtr.Zero;
+            // WTD_UI_NONE
+            dwUIChoice = 2;
+            // WTD_REVOKE_NONE
+            fdwRevocationChecks = 0;
+            // WTD_CHOICE_FILE
+            dwUnionChoice = 1;
+            // WTD_STATEACTION_IGNORE
+            dwStateAction = 0;
+            hWVTStateData = IntPtr.Zero;
+            pwszURLReference = IntPtr.Zero;
+            dwProvFlags = 0;
+            dwUIContext = 0;
+            pSignatureSettings = IntPtr.Zero;
+
+            pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+        }
+    }
 }

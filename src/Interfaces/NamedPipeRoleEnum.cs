@@ -1,0 +1,8 @@
+namespace Interfaces
+{
+    public enum NamedPipeRoleEnum
+    {
+        Server,
+        Client
+    }
+}
