@@ -351,80 +351,79 @@ namespace WelroLia.NamedPipe
 
 
         /// <summary>
-        /// Reads one JSON object per loop, opening a new reader each time with leaveOpen set to
-        /// true so ioStream survives the Dispose in finally. Any read or parse failure stops the
-        /// loop without raising an error.
+        /// Reads one JSON object per loop. One reader serves the whole loop, so the bytes that it
+        /// reads past the end of one object are the start of the next; leaveOpen is set to true so
+        /// ioStream survives its Dispose. Any read or parse failure stops the loop without raising
+        /// an error.
         /// </summary>
         public Task Listen()
         {
             return Task.Factory.StartNew(() =>
             {
-                while (IsConnected && KeepListening)
+                using (StreamReader reader = new StreamReader(ioStream, Encoding.UTF8, true, STREAM_BUFFER_SIZE, true))
+                using (JsonReader jr = new JsonTextReader(reader) { SupportMultipleContent = true })
                 {
-                    JToken incomingBuffer;
-
-                    INamedPipePayload payload = null;
-
-                    // Buffered reading can pull bytes past the end of one object. Those bytes are
-                    // lost when the reader is disposed.
-                    StreamReader reader = new StreamReader(ioStream, Encoding.UTF8, true, STREAM_BUFFER_SIZE, true);
-
-                    try
+                    while (IsConnected && KeepListening)
                     {
-                        using (JsonReader jr = new JsonTextReader(reader))
-                        {
-                            incomingBuffer = JObject.Load(jr);
-                        }
+                        JToken incomingBuffer;
+
+                        INamedPipePayload payload = null;
 
                         try
                         {
-                            payload = incomingBuffer.ToObject<NamedPipePayload>();
+                            // Moves onto the next object. At the end of the stream Load fails.
+                            jr.Read();
+
+                            incomingBuffer = JObject.Load(jr);
+
+                            try
+                            {
+                                payload = incomingBuffer.ToObject<NamedPipePayload>();
+                            }
+                            catch (Exception e)
+                            {
+                                string error = e.Message;
+                                throw e;
+                            }
+
+                            incomingBuffer = null;
                         }
                         catch (Exception e)
                         {
+                            KeepListening = false;
+
                             string error = e.Message;
-                            throw e;
+
+                            // Under normal circumstances, this exception is ''System.IO.IOException' in System.Core.dll: 'The pipe is being closed.' '.'
+                            // So don't treat it as error.
+
+                            continue;
                         }
 
-                        incomingBuffer = null;
+                        TrafficUpdate(NamedPipeStateEnum.Wait, "...");
+
+                        if (payload == null)
+                        {
+                            RaiseError("Empty buffer was received. Assuming broken pipe.");
+
+                            KeepListening = false;
+
+                            return;
+                        }
+
+                        // StopListening ends the loop, but the message is still passed on to listeners
+                        // below.
+                        if (payload.DataObjectType == typeof(Messages.StopListening))
+                        {
+                            TrafficUpdate(NamedPipeStateEnum.Stop, "Request to stop received.");
+
+                            KeepListening = false;
+                        }
+
+                        MessageReceived(payload);
+
+                        AcknowledgeReceipt(payload);
                     }
-                    catch (Exception e)
-                    {
-                        KeepListening = false;
-
-                        string error = e.Message;
-
-                        // Under normal circumstances, this exception is ''System.IO.IOException' in System.Core.dll: 'The pipe is being closed.' '.'
-                        // So don't treat it as error.
-
-                        continue;
-                    }
-                    finally
-                    {
-                        reader.Dispose();
-                    }
-
-                    TrafficUpdate(NamedPipeStateEnum.Wait, "...");
-
-                    if (payload == null)
-                    {
-                        RaiseError("Empty buffer was received. Assuming broken pipe.");
-
-                        KeepListening = false;
-
-                        return;
-                    }
-
-                    // StopListening ends the loop, but the message is still passed on to listeners
-                    // below.
-                    if (payload.DataObjectType == typeof(Messages.StopListening))
-                    {
-                        TrafficUpdate(NamedPipeStateEnum.Stop, "Request to stop received.");
-
-                        KeepListening = false;
-                    }
-
-                    MessageReceived(payload);
                 }
             });
         }
@@ -476,8 +475,9 @@ namespace WelroLia.NamedPipe
                 try
                 {
                     // leaveOpen keeps the pipe usable after this writer is disposed. Disposing the
-                    // JsonWriter flushes the object onto the pipe.
-                    using (StreamWriter sw = new StreamWriter(ioStream, Encoding.UTF8, STREAM_BUFFER_SIZE, true))
+                    // JsonWriter flushes the object onto the pipe. No byte order mark is written,
+                    // as it would stand between two objects for the reader in Listen.
+                    using (StreamWriter sw = new StreamWriter(ioStream, new UTF8Encoding(false), STREAM_BUFFER_SIZE, true))
                     {
                         JsonSerializer s = new JsonSerializer();
 

@@ -115,25 +115,27 @@ namespace WelroLia.NamedPipe
 
 
         /// <summary>
-        /// Each observer is attached at most once per side. The returned Unsubscriber only clears
-        /// the local lists and leaves the observer subscribed on Server and Client.
+        /// Each observer is attached at most once per side. The returned Unsubscriber clears the
+        /// local lists and ends the subscriptions on Server and Client.
         /// </summary>
         public IDisposable Monitor(IObserver<INamedPipeNotification> observer)
         {
+            List<IDisposable> subscriptions = new List<IDisposable>();
+
             if (Server != null && !serverMonitors.Contains(observer))
             {
-                Server.Subscribe(observer);
+                subscriptions.Add(Server.Subscribe(observer));
                 serverMonitors.Add(observer);
             }
 
             if (Client != null && !clientMonitors.Contains(observer))
             {
-                Client.Subscribe(observer);
+                subscriptions.Add(Client.Subscribe(observer));
                 clientMonitors.Add(observer);
             }
 
 
-            return new Unsubscriber(serverMonitors, clientMonitors, observer);
+            return new Unsubscriber(serverMonitors, clientMonitors, observer, subscriptions);
         }
 
 
@@ -142,13 +144,15 @@ namespace WelroLia.NamedPipe
             private List<IObserver<INamedPipeNotification>> _serverObservers;
             private List<IObserver<INamedPipeNotification>> _clientObservers;
             private IObserver<INamedPipeNotification> _observer;
+            private List<IDisposable> _subscriptions;
 
-            public Unsubscriber(List<IObserver<INamedPipeNotification>> serverObservers, List<IObserver<INamedPipeNotification>> clientObservers, IObserver<INamedPipeNotification> observer)
+            public Unsubscriber(List<IObserver<INamedPipeNotification>> serverObservers, List<IObserver<INamedPipeNotification>> clientObservers, IObserver<INamedPipeNotification> observer, List<IDisposable> subscriptions)
             {
                 _serverObservers = serverObservers;
                 _clientObservers = clientObservers;
 
                 _observer = observer;
+                _subscriptions = subscriptions;
             }
 
             public void Dispose()
@@ -157,6 +161,7 @@ namespace WelroLia.NamedPipe
                 {
                     _serverObservers.Remove(_observer);
                     _clientObservers.Remove(_observer);
+                    _subscriptions.ForEach(s => s.Dispose());
                 }
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO.Pipes;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -48,6 +49,8 @@ namespace WelroLia.NamedPipe.Tests
 
         public BlockingCollection<Exception> Errors = new BlockingCollection<Exception>();
 
+        public ManualResetEventSlim Completed = new ManualResetEventSlim();
+
         public T Next()
         {
             Assert.True(Items.TryTake(out T item, 5000), "Nothing arrived.");
@@ -67,6 +70,7 @@ namespace WelroLia.NamedPipe.Tests
 
         public void OnCompleted()
         {
+            Completed.Set();
         }
     }
 
