@@ -93,7 +93,7 @@ namespace WelroLia.NamedPipe.Tests
             await ends[0].Send(new StopListening());
 
             Assert.Equal(typeof(StopListening), listener.Next().DataObjectType);
-            Assert.True(listening.Wait(5000));
+            Assert.Same(listening, await Task.WhenAny(listening, Task.Delay(5000)));
         }
 
 
