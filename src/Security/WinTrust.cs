@@ -21,12 +21,11 @@ namespace WelroLia.NamedPipe.Security
 
             // These structs will be filled in further down
             using (WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO(fileName, Guid.Empty))
+            // Struct we need to pass as the data to the 
+            using (WINTRUST_DATA wdata = new WINTRUST_DATA(fileInfo))
             using (UnmanagedPointer guidUnmanagedPointer = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Guid))), AllocMethod.HGlobal))
             using (UnmanagedPointer wvtDataUnmanagedPointer = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA))), AllocMethod.HGlobal))
             {
-                // Struct we need to pass as the data to the 
-                WINTRUST_DATA wdata = new WINTRUST_DATA(fileInfo);
-
                 IntPtr pGuid = (IntPtr)guidUnmanagedPointer;
                 IntPtr pData = (IntPtr)wvtDataUnmanagedPointer;
 
@@ -114,9 +113,9 @@ namespace WelroLia.NamedPipe.Security
     /// <summary>
     /// Asks WinVerifyTrust to check one file and to show no UI. It holds only pointers and
     /// integers, so StructureToPtr with fDeleteOld set has nothing to free in fresh memory. The
-    /// file info is copied into unmanaged memory that pFile points to.
+    /// file info is copied into unmanaged memory that pFile points to, and Dispose frees it.
     /// </summary>
-    internal struct WINTRUST_DATA
+    internal struct WINTRUST_DATA : IDisposable
     {
         public uint cbStruct;
         public IntPtr pPolicyCallbackData;
@@ -153,6 +152,13 @@ namespace WelroLia.NamedPipe.Security
 
             pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
             Marshal.StructureToPtr(fileInfo, pFile, false);
+        }
+
+        public void Dispose()
+        {
+            // The copy's path string is freed with it.
+            Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
+            Marshal.FreeHGlobal(pFile);
         }
     }
 }
