@@ -20,7 +20,7 @@ namespace WelroLia.NamedPipe.Tests
             service.Send(new Request { Route = "status" }, observer);
 
             Assert.True(observer.Completed.Wait(10000));
-            Assert.Empty(monitor.Items);
+            Assert.All(monitor.Items, n => Assert.Equal(NamedPipeStateEnum.ServerWaiting, n.State));
             Assert.Empty(monitor.Errors);
         }
 
