@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -18,9 +19,12 @@ namespace WelroLia.NamedPipe
         protected List<IObserver<INamedPipeNotification>> trafficMonitors = new List<IObserver<INamedPipeNotification>>();
         /// <summary>
         /// One lock object is shared by every instance and both Unsubscriber types. Payload
-        /// listeners are guarded by it, but traffic monitors are only locked on removal.
+        /// listeners and traffic monitors are guarded by it, and both lists are run through as
+        /// copies, so an observer may unsubscribe inside its own callback.
         /// </summary>
         private static object listenersLock = new object();
+
+        private object sendLock = new object();
 
         protected const int STREAM_BUFFER_SIZE = 1024;
 
@@ -111,13 +115,16 @@ namespace WelroLia.NamedPipe
 
 
         /// <summary>
-        /// Unlike the payload overload, this one does not take the lock when adding.
+        /// Like the payload overload, this one takes the shared lock when adding.
         /// </summary>
         public IDisposable Subscribe(IObserver<INamedPipeNotification> observer)
         {
-            if (!trafficMonitors.Contains(observer))
+            lock (listenersLock)
             {
-                trafficMonitors.Add(observer);
+                if (!trafficMonitors.Contains(observer))
+                {
+                    trafficMonitors.Add(observer);
+                }
             }
 
             return new Unsubscriber<INamedPipeNotification>(trafficMonitors, observer);
@@ -155,13 +162,16 @@ namespace WelroLia.NamedPipe
         protected virtual bool RaiseError(string msg)
         {
             Exception e = new Exception($"{Sender} {Pid} {msg}");
+            List<IObserver<INamedPipeNotification>> monitors;
 
             lock (listenersLock)
             {
-                listeners?.ForEach(o => o.OnError(e));
+                listeners?.ToList().ForEach(o => o.OnError(e));
+
+                monitors = trafficMonitors?.ToList();
             }
 
-            trafficMonitors?.ForEach(o => o.OnError(e));
+            monitors?.ForEach(o => o.OnError(e));
 
             return false;
         }
@@ -170,8 +180,14 @@ namespace WelroLia.NamedPipe
         protected void TrafficUpdate(NamedPipeStateEnum state, string msg)
         {
             INamedPipeNotification payload = new NamedPipeBasicNotification(Sender.ToString(), state, Pid, RemotePid, msg);
+            List<IObserver<INamedPipeNotification>> monitors;
 
-            trafficMonitors.ForEach(o =>
+            lock (listenersLock)
+            {
+                monitors = trafficMonitors.ToList();
+            }
+
+            monitors.ForEach(o =>
             {
                 o.OnNext(payload);
             });
@@ -187,7 +203,7 @@ namespace WelroLia.NamedPipe
         {
             lock (listenersLock)
             {
-                listeners.ForEach(o =>
+                listeners.ToList().ForEach(o =>
                 {
                     o.OnNext(payload);
                 });
@@ -371,10 +387,12 @@ namespace WelroLia.NamedPipe
 
                         try
                         {
-                            // Moves onto the next object. At the end of the stream Load fails.
-                            jr.Read();
+                            // Moves onto the next object. At the end of the stream Load fails. The
+                            // reads are asynchronous ones, waited for here: those return what the pipe
+                            // holds, where a synchronous read can wait for bytes past the object.
+                            jr.ReadAsync().GetAwaiter().GetResult();
 
-                            incomingBuffer = JObject.Load(jr);
+                            incomingBuffer = JObject.LoadAsync(jr).GetAwaiter().GetResult();
 
                             try
                             {
@@ -476,14 +494,18 @@ namespace WelroLia.NamedPipe
                 {
                     // leaveOpen keeps the pipe usable after this writer is disposed. Disposing the
                     // JsonWriter flushes the object onto the pipe. No byte order mark is written,
-                    // as it would stand between two objects for the reader in Listen.
-                    using (StreamWriter sw = new StreamWriter(ioStream, new UTF8Encoding(false), STREAM_BUFFER_SIZE, true))
+                    // as it would stand between two objects for the reader in Listen. One send
+                    // writes at a time, so that objects do not interleave on the pipe.
+                    lock (sendLock)
                     {
-                        JsonSerializer s = new JsonSerializer();
-
-                        using (JsonWriter jw = new JsonTextWriter(sw))
+                        using (StreamWriter sw = new StreamWriter(ioStream, new UTF8Encoding(false), STREAM_BUFFER_SIZE, true))
                         {
-                            s.Serialize(jw, payload);
+                            JsonSerializer s = new JsonSerializer();
+
+                            using (JsonWriter jw = new JsonTextWriter(sw))
+                            {
+                                s.Serialize(jw, payload);
+                            }
                         }
                     }
                 }

@@ -1,5 +1,7 @@
 using Interfaces;
 using System;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using WelroLia.NamedPipe.Messages;
 using Xunit;
@@ -21,7 +23,9 @@ namespace WelroLia.NamedPipe.Tests
         public async Task RequestReachesTheOtherEndsListener()
         {
             Recorder<INamedPipePayload> listener = new Recorder<INamedPipePayload>();
+            Leaver leaver = new Leaver();
             ends[1].Subscribe(listener);
+            leaver.Subscription = ends[1].Subscribe(leaver);
             _ = ends[1].Listen();
 
             Assert.True(await ends[0].Send(new Request { Route = "status" }));
@@ -29,6 +33,14 @@ namespace WelroLia.NamedPipe.Tests
             INamedPipePayload payload = listener.Next();
             Assert.Equal(typeof(Request), payload.DataObjectType);
             Assert.Equal("status", new Codec().Decode<Request>(payload).Route);
+
+            // The leaver ended its subscription inside OnNext; listening goes on, also past the
+            // end of the reader's first buffer.
+            foreach (string route in new[] { "next", "last" })
+            {
+                await ends[0].Send(new Request { Route = route });
+                Assert.Equal(route, new Codec().Decode<Request>(listener.Next()).Route);
+            }
         }
 
 
@@ -80,6 +92,12 @@ namespace WelroLia.NamedPipe.Tests
 
             Assert.Equal("first", new Codec().Decode<Request>(listener.Next()).Route);
             Assert.Equal("second", new Codec().Decode<Request>(listener.Next()).Route);
+
+            // Sends that run at once, on enough pool threads, each write a whole object.
+            ThreadPool.SetMinThreads(16, 16);
+            string[] routes = Enumerable.Range(0, 8).Select(i => i + new string('x', 100000)).ToArray();
+            routes.Select(route => ends[0].Send(new Request { Route = route })).ToArray();
+            Assert.Equal(routes, routes.Select(_ => new Codec().Decode<Request>(listener.Next()).Route).OrderBy(r => r));
         }
 
 
@@ -112,6 +130,28 @@ namespace WelroLia.NamedPipe.Tests
             Assert.Equal("status", reply.Text);
             Assert.True(service.Closed);
             while (received.Next().DataObjectType != typeof(Acknowledgement))
+            {
+            }
+        }
+
+
+        /// <summary>
+        /// Ends its own subscription when it is given a payload.
+        /// </summary>
+        private class Leaver : IObserver<INamedPipePayload>
+        {
+            public IDisposable Subscription { get; set; }
+
+            public void OnNext(INamedPipePayload value)
+            {
+                Subscription.Dispose();
+            }
+
+            public void OnError(Exception error)
+            {
+            }
+
+            public void OnCompleted()
             {
             }
         }
