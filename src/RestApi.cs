@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 
@@ -10,7 +11,7 @@ namespace WelroLia.NamedPipe
 
         /// <summary>
         /// Makes up to 5 attempts of 5000 ms each, about 25 s in all. It stops early only on a
-        /// non-null result.
+        /// result other than default(T), so that value types wait for their reply too.
         /// </summary>
         public async Task<T> GetAsync<T>(string route)
         {
@@ -31,13 +32,13 @@ namespace WelroLia.NamedPipe
                 T payload = default(T);
                 int attempts = 0;
 
-                while (payload == null &&  attempts < 5)
+                while (EqualityComparer<T>.Default.Equals(payload, default(T)) &&  attempts < 5)
                 {
                     attempts++;
 
                     payload = await observer.WaitForResponse(5000);
 
-                    if (payload == null)
+                    if (EqualityComparer<T>.Default.Equals(payload, default(T)))
                     {
                         Trace.Write($"Attempt {attempts} failed.");
                     }
@@ -57,6 +58,8 @@ namespace WelroLia.NamedPipe
             }
             catch
             {
+                await service.CloseConnection();
+
                 return default(T);
             }
         }

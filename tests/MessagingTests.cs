@@ -129,6 +129,7 @@ namespace WelroLia.NamedPipe.Tests
 
             Assert.Equal("status", reply.Text);
             Assert.True(service.Closed);
+            Assert.Equal("value", (await new RestApi(service).GetAsync<ReplyValue>("value")).Text);
             while (received.Next().DataObjectType != typeof(Acknowledgement))
             {
             }

@@ -81,4 +81,12 @@ namespace WelroLia.NamedPipe.Tests
 
         public string Text { get; set; }
     }
+
+
+    public struct ReplyValue
+    {
+        public string ReferenceId { get; set; }
+
+        public string Text { get; set; }
+    }
 }
