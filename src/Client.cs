@@ -25,14 +25,14 @@ namespace WelroLia.NamedPipe
 
         public Client(string name)
         {
-            // The client asks for no impersonation, so the server cannot act under this client's
+            // The client allows identification only, so the server cannot act under this client's
             // token.
             Pipe = new NamedPipeClientStream(
                 ".",
                 name,
                 PipeDirection.InOut,
                 PipeOptions.Asynchronous,
-                TokenImpersonationLevel.None);
+                TokenImpersonationLevel.Identification);
 
             ioStream = Pipe as Stream;
 
@@ -92,10 +92,10 @@ namespace WelroLia.NamedPipe
                     TrafficUpdate(NamedPipeStateEnum.Listen, "");
 
                     // Runs in the background. Listen returns when KeepListening drops, and this
-                    // loop then starts it again while the pipe is still connected.
+                    // loop then ends too, as a new Listen would return at once.
                     Task.Run(async () => 
                     { 
-                        while (Pipe.IsConnected) 
+                        while (Pipe.IsConnected && KeepListening) 
                         { 
                             await Listen(); 
                         } 
