@@ -74,7 +74,7 @@ namespace WelroLia.NamedPipe
 
                 TrafficUpdate(NamedPipeStateEnum.ServerEnd, "");
 
-                Pipe.Disconnect();
+                Pipe?.Disconnect();
                 RemotePid = 0;
 
                 return true;

@@ -37,13 +37,16 @@ namespace WelroLia.NamedPipe
 
         /// <summary>
         /// A new Client is created because the old pipe has been disposed and cannot reconnect.
-        /// Subscriptions made on the old client are not carried over.
+        /// Subscriptions made on the old client are not carried over; Monitor can attach its
+        /// observers to the new one.
         /// </summary>
         public async Task CloseConnection()
         {
             await Client.CloseConnection();
 
             Client = new Client(pipeName);
+
+            clientMonitors.Clear();
         }
 
         public IDisposable Send(object data, IObserver<INamedPipePayload> observer)
@@ -66,6 +69,8 @@ namespace WelroLia.NamedPipe
 
             if (!ready)
             {
+                obs.Dispose();
+
                 throw new Exception("Pipe error: Failed to connect.");
             }
 
@@ -73,6 +78,8 @@ namespace WelroLia.NamedPipe
 
             if (!sent)
             {
+                obs.Dispose();
+
                 throw new Exception("Pipe error: Failed to send.");
             }
         
