@@ -394,23 +394,11 @@ namespace WelroLia.NamedPipe
 
                             incomingBuffer = JObject.LoadAsync(jr).GetAwaiter().GetResult();
 
-                            try
-                            {
-                                payload = incomingBuffer.ToObject<NamedPipePayload>();
-                            }
-                            catch (Exception e)
-                            {
-                                string error = e.Message;
-                                throw e;
-                            }
-
-                            incomingBuffer = null;
+                            payload = incomingBuffer.ToObject<NamedPipePayload>();
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
                             KeepListening = false;
-
-                            string error = e.Message;
 
                             // Under normal circumstances, this exception is ''System.IO.IOException' in System.Core.dll: 'The pipe is being closed.' '.'
                             // So don't treat it as error.
