@@ -209,7 +209,7 @@ namespace WelroLia.NamedPipe
                 });
             }
 
-            TrafficUpdate(NamedPipeStateEnum.Receive, $"{payload.Id} {payload.DataObjectType.ToString()} received from {payload.Pid}");
+            TrafficUpdate(NamedPipeStateEnum.Receive, $"{payload.Id} {payload.DataObjectType} received from {payload.Pid}");
         }
 
 
@@ -476,7 +476,7 @@ namespace WelroLia.NamedPipe
                 Codec codec = new Codec();
                 INamedPipePayload payload = codec.Encode(data, this, tracker?.Id);
 
-                TrafficUpdate(NamedPipeStateEnum.Send, $"{payload.Id} {payload.DataObjectType.ToString()}");
+                TrafficUpdate(NamedPipeStateEnum.Send, $"{payload.Id} {payload.DataObjectType}");
 
                 try
                 {

@@ -34,7 +34,7 @@ namespace WelroLia.NamedPipe
                 PipeOptions.Asynchronous,
                 TokenImpersonationLevel.Identification);
 
-            ioStream = Pipe as Stream;
+            ioStream = Pipe;
 
             Sender = NamedPipeRoleEnum.Client;
             Receiver = NamedPipeRoleEnum.Server;

@@ -156,7 +156,7 @@ namespace WelroLia.NamedPipe
                     STREAM_BUFFER_SIZE,
                     STREAM_BUFFER_SIZE);
 
-                ioStream = Pipe as Stream;
+                ioStream = Pipe;
 
                 TrafficUpdate(NamedPipeStateEnum.Create, "NamedPipeServerStream created.");
 
