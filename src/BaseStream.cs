@@ -317,10 +317,10 @@ namespace WelroLia.NamedPipe
                 return false;
             }
 
-            string firstCrc = CalculateChecksum(firstPath);
-            string secondCrc = CalculateChecksum(secondPath);
+            string firstChecksum = CalculateChecksum(firstPath);
+            string secondChecksum = CalculateChecksum(secondPath);
 
-            if (!firstCrc.Equals(secondCrc))
+            if (!firstChecksum.Equals(secondChecksum))
             {
                 TrafficUpdate(NamedPipeStateEnum.PeerAuthentication, "Client and server are different executables.");
 
