@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace WelroLia.NamedPipe
 {
-    public partial class MessageTracker<T> : IObserver<INamedPipePayload>
+    public class MessageTracker<T> : IObserver<INamedPipePayload>
     {
         public string Id { get; set; }
 
