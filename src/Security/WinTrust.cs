@@ -21,7 +21,7 @@ namespace WelroLia.NamedPipe.Security
 
             // These structs will be filled in further down
             using (WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO(fileName, Guid.Empty))
-            // Struct we need to pass as the data to the 
+            // Struct we need to pass as the data to the WinVerifyTrust call
             using (WINTRUST_DATA wdata = new WINTRUST_DATA(fileInfo))
             using (UnmanagedPointer guidUnmanagedPointer = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Guid))), AllocMethod.HGlobal))
             using (UnmanagedPointer wvtDataUnmanagedPointer = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA))), AllocMethod.HGlobal))
@@ -29,7 +29,7 @@ namespace WelroLia.NamedPipe.Security
                 IntPtr pGuid = (IntPtr)guidUnmanagedPointer;
                 IntPtr pData = (IntPtr)wvtDataUnmanagedPointer;
 
-                // Marshall data from the structs to unmanaged memory. Not that we are allocating using AllocHGlobal before we do this, in the struct wrapper class.
+                // Marshall data from the structs to unmanaged memory. Note that we are allocating using AllocHGlobal before we do this, in the struct wrapper class.
                 Marshal.StructureToPtr(guidAction, pGuid, true);
                 // The managed struct is copied into unmanaged memory, and pData must stay
                 // allocated until WinVerifyTrust returns. That is why the call sits inside the
